@@ -96,3 +96,25 @@ public struct video2025_status
     public ushort freq;               // 当前频率
     public ushort reserved;           // 保留字段
 }
+
+/// <summary>
+/// Handler ids WorkerProc registers; each takes the EventDef id of the event posted for it.
+/// </summary>
+public enum ThreadEvent
+{
+    Timer_Tick = EventDef.TimerTick,
+    Send_Video_2025_Port_Data = EventDef.VideoSerialData,
+    Send_Video_Port_Data = EventDef.VideoSendSerialProto,
+    Video_RqustIFrame = EventDef.RequestIFrame,
+    Video_Camera_Setting = EventDef.CameraSetting,
+    Thread_Quit = EventDef.QuitAllThread
+}
+
+/// <summary>
+/// CameraSettingEvent ops for recording, as MainWindow posts them.
+/// </summary>
+public enum VideoCameraSettingOp
+{
+    START_RECORD_VIDEO = 8,   //开始录制
+    STOP_RECORD_VIDEO = 9     //结束录制
+}

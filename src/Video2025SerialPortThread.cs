@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using ProductionTestCMD.NewVersion.Common.Function;
 
 public partial class Video2025SerialPortThread : SerialPortThread {
     private int  m_len;
@@ -766,4 +767,33 @@ public struct camera_shutter_param {
     public ushort shutter_type_flag { get { return ProtoManager.GetBitValueFromUInt16(innerData2, 13, 1); } set { ProtoManager.SetBitValueFromUInt16(ref innerData2, value, 13, 1); } }   //2
     public ushort shutter_value_flag { get { return ProtoManager.GetBitValueFromUInt16(innerData2, 14, 1); } set { ProtoManager.SetBitValueFromUInt16(ref innerData2, value, 14, 1); } }   //2
     public ushort shutter_mode_flag { get { return ProtoManager.GetBitValueFromUInt16(innerData2, 15, 1); } set { ProtoManager.SetBitValueFromUInt16(ref innerData2, value, 15, 1); } }   //2
+}
+
+/// <summary>
+/// Ping payload, filled 1..9 by Ping.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct ping_data {
+    public byte data1;
+    public byte data2;
+    public byte data3;
+    public byte data4;
+    public byte data5;
+    public byte data6;
+    public byte data7;
+    public byte data8;
+    public byte data9;
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct ping_data_rsp {
+    public byte data1;
+    public byte data2;
+    public byte data3;
+    public byte data4;
+    public byte data5;
+    public byte data6;
+    public byte data7;
+    public byte data8;
+    public byte data9;
 }
