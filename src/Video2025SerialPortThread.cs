@@ -9,6 +9,10 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     private byte[] m_cache = new byte[10240];
     private object m_lockCache = new object();
     private bool isconnect = false;
+    // Native code keeps the registered callbacks, so their delegates stay referenced here.
+    private static readonly RC150.LogOutputDelegate m_logDelegate = logFunc;
+    private static readonly RC150.RequestIFrameDelegate m_requestIFrameDelegate = RequestIFrameByDLL;
+    private static readonly RC150.RequestCancelIFrameDelegate m_requestCancelIFrameDelegate = RequestCancelIFrameByDLL;
 
 
     public Video2025SerialPortThread(EventLoop loop) :  base(loop) {
@@ -43,10 +47,10 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         m_loop.AddEvent((int)ThreadEvent.Video_Camera_Setting, OnCameraSetting);
         m_loop.AddEvent((int)ThreadEvent.Timer_Tick, OnTimerTick);
 
-        RC150.RegisterLogOutput(logFunc);
+        RC150.RegisterLogOutput(m_logDelegate);
         // 注册I帧回调（DLL内部需要I帧时会调用此函数）
-        RC150.RegisterRequestIFrame(RequestIFrameByDLL);
-        RC150.RegisterRequestCancelIFrame(RequestCancelIFrameByDLL);
+        RC150.RegisterRequestIFrame(m_requestIFrameDelegate);
+        RC150.RegisterRequestCancelIFrame(m_requestCancelIFrameDelegate);
 
 		// A failed init is only logged; the event loop still starts and serial traffic continues.
 		if (RC150.RC150Init() != 1) {
