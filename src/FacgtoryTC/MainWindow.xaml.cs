@@ -257,7 +257,7 @@ namespace FacgtoryTC
 
                     // 读取分析线程的亮度结果（非阻塞，volatile 读取）
                     var result = _latestResult;
-                    if (result != null)
+                    if (result != null && _hasNewResult)
                     {
                         TxtLeftMean.Text = $"左半区均值: {result.LeftMean:F2} ({result.LeftCount})";
                         TxtRightMean.Text = $"右半区均值: {result.RightMean:F2} ({result.RightCount})";
