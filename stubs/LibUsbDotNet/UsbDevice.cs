@@ -170,7 +170,8 @@ namespace LibUsbDotNet
     }
 
     /// <summary>
-    /// libusb-1.0 entry points; on Linux the library is Debian's libusb-1.0.so.0.
+    /// libusb-1.0 entry points; on Linux libusb-1.0.so.0 beside this assembly is taken first, else
+    /// the system's.
     /// </summary>
     internal static class LibUsb
     {
@@ -181,7 +182,7 @@ namespace LibUsbDotNet
         static LibUsb()
         {
             NativeLibrary.SetDllImportResolver(typeof(LibUsb).Assembly, (name, assembly, path) =>
-                name == Lib && OperatingSystem.IsLinux() && NativeLibrary.TryLoad("libusb-1.0.so.0", out IntPtr lib) ? lib : IntPtr.Zero);
+                name == Lib && OperatingSystem.IsLinux() && NativeLibrary.TryLoad("libusb-1.0.so.0", assembly, path, out IntPtr lib) ? lib : IntPtr.Zero);
         }
 
         [DllImport(Lib)] public static extern int libusb_init(out IntPtr ctx);
