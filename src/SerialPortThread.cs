@@ -80,7 +80,7 @@ public class SerialPortThread : WorkerThread
             Debuger.Log(DebugLogEnum.GAMESERVICE, "读取串口失败,关闭串口");
             ClosePort();
         }
-        int baudRate = 961200;
+        int baudRate = 921600;
         // 0 means no port was found this time. -1 means the fixture port is gone. Any other value
         // is used as the number in "COMn".
         port_num = DeviceInfo.GetNewVideoSerialPort();

@@ -24,6 +24,7 @@ public class LinkDevice
 {
     [DllImport("libc", SetLastError = true)] private static extern int read(int fd, byte[] buf, IntPtr count);
     [DllImport("libc", SetLastError = true)] private static extern int write(int fd, byte[] buf, IntPtr count);
+    [DllImport("libc", SetLastError = true)] private static extern int ioctl(int fd, ulong request, byte[] termios2);
 
     private readonly int m_fd;
     private readonly List<byte> m_bytes = new List<byte>();
@@ -57,6 +58,14 @@ public class LinkDevice
     public void Write(params byte[] data)
     {
         Assert.Equal(data.Length, write(m_fd, data, (IntPtr)data.Length));
+    }
+
+    /// <summary>The output speed the program set on the port (TCGETS2 on the master reads the slave's).</summary>
+    public uint Speed()
+    {
+        byte[] termios2 = new byte[44];
+        Assert.Equal(0, ioctl(m_fd, 0x802C542A, termios2));
+        return BitConverter.ToUInt32(termios2, 40);
     }
 
     /// <summary>Forgets what has come so far.</summary>

@@ -126,6 +126,7 @@ public class VideoSerialPortTests
     [Fact]
     public void PairingStatus_IsReportedEachSecond()
     {
+        Assert.Equal(921600u, Device.Speed());
         var status = Device.WaitFrame(0x09, 0x55, 3000);
         Assert.Equal(ToLink, status.Receiver);
         Assert.Equal(new byte[] { 0x00, 0x02 }, status.Payload);
