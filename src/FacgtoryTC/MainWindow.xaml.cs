@@ -222,17 +222,20 @@ namespace FacgtoryTC
                         // only made when _analysisRunning is false, so two analyses never share
                         // the input.
                         Buffer.BlockCopy(_frameSnapshot, 0, _analysisInput, 0, frameBytes);
-                        // Pass the size as locals, so the work item analyses the frame it was
-                        // given even if a later tick changes the frame size.
+                        // Pass the size and buffers as locals, so the work item analyses the frame
+                        // it was given even if a later tick changes the frame size and
+                        // EnsureBuffers replaces the buffers.
                         int capturedW = captureWidth;
                         int capturedH = captureHeight;
+                        byte[] capturedInput = _analysisInput;
+                        byte[] capturedOutput = _analysisOutput;
                         // Set the flag here, before queueing, so the next 16 ms tick cannot queue
                         // a second work item while this one waits for a pool thread.
                         _analysisRunning = true;
 
                         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                         {
-                            try { RunAnalysis(capturedW, capturedH); }
+                            try { RunAnalysis(capturedW, capturedH, capturedInput, capturedOutput); }
                             catch (Exception ex)
                             {
                                 Debuger.Error(DebugLogEnum.GAMESERVICE, "分析线程异常: " + ex.Message);
@@ -387,11 +390,11 @@ namespace FacgtoryTC
         /// <summary>
         /// 分析线程执行体：Mat 转换 + BrightnessAnalyzer.ProcessFrame + 拷贝标记帧
         /// </summary>
-        private void RunAnalysis(int w, int h)
+        private void RunAnalysis(int w, int h, byte[] input, byte[] output)
         {
             int frameBytes = w * 3 * h;
 
-            using (Mat srcMat = Mat.FromPixelData(h, w, MatType.CV_8UC3, _analysisInput))
+            using (Mat srcMat = Mat.FromPixelData(h, w, MatType.CV_8UC3, input))
             using (Mat workMat = new Mat())
             {
                 // FlipMode.XY turns the frame by 180 degrees in place, the same turn the display
@@ -407,7 +410,7 @@ namespace FacgtoryTC
                 FrameResult result = _analyzer.ProcessFrame(workMat, workMat);
 
                 Cv2.CvtColor(workMat, workMat, ColorConversionCodes.BGR2RGB);
-                System.Runtime.InteropServices.Marshal.Copy(workMat.Data, _analysisOutput, 0, frameBytes);
+                System.Runtime.InteropServices.Marshal.Copy(workMat.Data, output, 0, frameBytes);
 
                 // The result is stored before the flag is set. A UI tick that sees _hasNewResult
                 // then also sees this result's fields.
