@@ -119,6 +119,7 @@ public class RC150USBThread
                     DataManager.Instance.tc_connected_status = false;
                     DataManager.Instance.VideoBitrateBps = 0;
                     _bytesInWindow = 0;
+                    _lastBitrateTime = DateTime.Now;
                 }
                 else
                 {
@@ -232,6 +233,7 @@ public class RC150USBThread
             }
 
             keepRead = true;
+            _lastBitrateTime = DateTime.Now;
             _readThread = new Thread(() => ReadThreadProc())
             {
                 IsBackground = true

@@ -99,10 +99,6 @@ namespace ProductionTestCMD.NewVersion.Common.Function
     public struct camera_iso_para_rsp
     {
         public byte ret_code;
-        /// <summary>
-        /// Unlike the request, this field is signed, so raw byte values above 127 read back as
-        /// negative.
-        /// </summary>
-        public sbyte iso_para;
+        public byte iso_para;
     }
 }
