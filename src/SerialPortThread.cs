@@ -73,8 +73,7 @@ public class SerialPortThread : WorkerThread
 
     public void OnCheckDeviceNodes()
     {
-        // The close has to come from the polling thread. ClosePort joins the read thread, so it
-        // cannot be called from inside that thread.
+        // A read error is only flagged by the read loop; the polling thread closes the port here.
         if (readError)
         {
             Debuger.Log(DebugLogEnum.GAMESERVICE, "读取串口失败,关闭串口");
@@ -172,11 +171,12 @@ public class SerialPortThread : WorkerThread
     {
         Debuger.Log(DebugLogEnum.GAMESERVICE, $"开始关闭{threadName}串口:{curPortName}函数调用");
         // The read loop must stop and be joined before the port is closed. Join waits at most
-        // about one 300 ms read timeout.
+        // about one 300 ms read timeout. Called from the read thread itself (a failed reply or
+        // write), it is not joined: the loop ends on endLoop once this returns.
         endLoop = true;
         // Clearing the flag stops the next poll from closing a port that is opened again later.
         readError=false;
-        if (_readThread != null && _readThread.IsAlive)
+        if (_readThread != null && _readThread.IsAlive && _readThread != Thread.CurrentThread)
         {
             _readThread.Join();
         }

@@ -215,5 +215,13 @@ public class VideoSerialPortTests
         Device.Write(BadShutter(f => f[^1] ^= 0xFF).Concat(Iso(11)).ToArray());
         Assert.True(WaitUntil(() => DataManager.Instance.ISOReadValue == "11"));
         Assert.Equal("--", DataManager.Instance.ShutterReadValue);
+
+        // A reply whose handler throws closes the port from the read thread; the next poll opens
+        // it again and replies are read once more.
+        Device.Clear();
+        Device.Write(LinkDevice.Reply(0x02, 0x1E));
+        Device.WaitFrame(0x01, 0x01);
+        Device.Write(Iso(12));
+        Assert.True(WaitUntil(() => DataManager.Instance.ISOReadValue == "12"));
     }
 }
