@@ -75,7 +75,6 @@ public class EventLoop
     public BaseEvent GetEvent()
     {
         // Returns null when the queue is empty.
-        BaseEvent ev = null;
         lock (m_lock)
         {
 
@@ -84,7 +83,7 @@ public class EventLoop
                 return queEvent.Dequeue();
             }
         }
-        return ev;
+        return null;
     }
 
     /// <summary>

@@ -108,11 +108,10 @@ public class ProtoManager
         {
             throw new Exception("GetBitValueFromUInt16: Error");
         }
-        ushort tempValue = (ushort)srcValue; //左移N后若为negative则出现radix wide过小，需要强制类型转换
         int shiftLeftBitNum = 16 - (bitIndex + bitLen);
         // Shifting left then right clears the bits above and below the field, for example 0xABCD
         // with index 4 and length 8 gives 0xBC.
-        return Convert.ToUInt16(((tempValue << shiftLeftBitNum) & (ushort)0xFFFF) >> (shiftLeftBitNum + bitIndex));
+        return Convert.ToUInt16(((srcValue << shiftLeftBitNum) & 0xFFFF) >> (shiftLeftBitNum + bitIndex));
     }
     /// <summary>
     /// Same as SetBitValue for 16-bit values, with the same unmasked setValue.

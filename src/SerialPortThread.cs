@@ -123,8 +123,7 @@ public class SerialPortThread : WorkerThread
             ClosePort();
         try
         {
-            string realPortName = portname;
-            m_curPort = new SerialPort(realPortName);
+            m_curPort = new SerialPort(portname);
             m_curPort.BaudRate = baudrate;
             m_curPort.DataBits = 8;
             m_curPort.Parity = Parity.None;

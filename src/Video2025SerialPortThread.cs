@@ -143,15 +143,15 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         Debuger.Log(DebugLogEnum.GAMESERVICE, String.Format("ping指令"));
 
         ping_data pingData = new ping_data();
-        pingData.data1 = (byte)(1);
-        pingData.data2 = (byte)(2);
-        pingData.data3 = (byte)(3);
-        pingData.data4 = (byte)(4);
-        pingData.data5 = (byte)(5);
-        pingData.data6 = (byte)(6);
-        pingData.data7 = (byte)(7);
-        pingData.data8 = (byte)(8);
-        pingData.data9 = (byte)(9);
+        pingData.data1 = 1;
+        pingData.data2 = 2;
+        pingData.data3 = 3;
+        pingData.data4 = 4;
+        pingData.data5 = 5;
+        pingData.data6 = 6;
+        pingData.data7 = 7;
+        pingData.data8 = 8;
+        pingData.data9 = 9;
         byte[] data = ProtoManager.StructToBytes(pingData);
         SendVideoProto(0x00, 0x00, 0, data, (ushort)(data.Length), 0x01, 0x00);
     }
@@ -162,19 +162,19 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         var shutterParam = new camera_shutter_param();
         shutterParam.control_model = 1;
         shutterParam.reciprocal = 1;
-        shutterParam.decimal_part = (byte)0;
+        shutterParam.decimal_part = 0;
         // Only the low 15 bits of shutter fit integer_part; reciprocal 1 makes the value read as
         // 1/shutter.
         shutterParam.integer_part = (ushort)shutter;
         shutterParam.shuttertype = 0;
-        shutterParam.shutter_mode_flag = (ushort)0;
-        shutterParam.shutter_value_flag = (ushort)0;
-        shutterParam.shutter_type_flag = (ushort)0;
+        shutterParam.shutter_mode_flag = 0;
+        shutterParam.shutter_value_flag = 0;
+        shutterParam.shutter_type_flag = 0;
         byte[] data = ProtoManager.StructToBytes(shutterParam);
         SendVideoProto(0x02, 0x28, 0, data, (ushort)(data.Length), 0x01, 0x00);
     }
     private void ReadShutter() {
-        SendVideoProto(0x02, 0x29, 0, null, (ushort)(0), 0x01, 0x00);
+        SendVideoProto(0x02, 0x29, 0, null, 0, 0x01, 0x00);
     }
 
     private void SetISO(uint iso) {
@@ -188,12 +188,12 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     }
     private void ReadISO() {
         Debuger.Log(DebugLogEnum.GAMESERVICE, $"读取iso 数据");
-        SendVideoProto(0x02, 0x2b, 0, null, (ushort)(0), 0x01, 0x00);
+        SendVideoProto(0x02, 0x2b, 0, null, 0, 0x01, 0x00);
     }
 
     private void ReadMode() {
         Debuger.Log(DebugLogEnum.GAMESERVICE, $"读取 档位数据 数据");
-        SendVideoProto(0x02, 0x1f, 0, null, (ushort)(0), 0x01, 0x00);
+        SendVideoProto(0x02, 0x1f, 0, null, 0, 0x01, 0x00);
     }
 
     // 0 自动 1 手动
@@ -203,14 +203,12 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         // Mode 0 maps to exposure mode 1 and any other value to 4, the same codes OnReadModeRsp
         // shows as automatic and manual.
         camera_exposure_mode s = default(camera_exposure_mode);
-        s.exposure_mode = 0;
         s.scene_mode = 0;
         if (mode == 0) {
             s.exposure_mode = 1;
         } else {
             s.exposure_mode = 4;
         }
-        s.scene_mode = 0;
         byte[] data = ProtoManager.StructToBytes(s);
 
         SendVideoProto(0x02, 0x1e, 0, data, (ushort)(data.Length), 0x01, 0x00);
@@ -230,8 +228,8 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     public void RequestIFrame() {
         Debuger.Log(DebugLogEnum.GAMESERVICE, "请求I帧**********************");
         special_ctrl specialCtrl = new special_ctrl();
-        specialCtrl.mpde_sw = (byte)(0x01);
-        specialCtrl.liveview_reset = (byte)(0x01);
+        specialCtrl.mpde_sw = 0x01;
+        specialCtrl.liveview_reset = 0x01;
         // check_sum is a fixed value paired with these exact bit settings; changing mpde_sw or
         // liveview_reset without updating it would send a mismatched value.
         specialCtrl.check_sum = 36;
@@ -251,8 +249,8 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     public void RequestCancelIFrame() {
         Debuger.Log(DebugLogEnum.GAMESERVICE, "取消i帧**********************");
         special_ctrl specialCtrl = new special_ctrl();
-        specialCtrl.mpde_sw = (byte)(0x01);
-        specialCtrl.liveview_reset = (byte)(0x00);
+        specialCtrl.mpde_sw = 0x01;
+        specialCtrl.liveview_reset = 0x00;
         // The cancel form differs from RequestIFrame only in liveview_reset 0, with its own fixed
         // check_sum.
         specialCtrl.check_sum = 4;
@@ -303,27 +301,27 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         // Length is a 10-bit field, so a frame of 1024 bytes or more cannot be described and is
         // rejected by the receiver's bounds check.
         Proto.sof.v1.Length = (ushort)(proto_size);
-        Proto.sof.v1.Version = (ushort)1;
+        Proto.sof.v1.Version = 1;
 
         Proto.receiver = new BRIREREL_PRO_MOUDLE_T();
         Proto.receiver.Moudle_Type = (byte)(recv_type);
         Proto.receiver.Moudle_Id = (byte)(recv_id);
 
         Proto.sender = new BRIREREL_PRO_MOUDLE_T();
-        Proto.sender.Moudle_Type = (byte)(10); //0x0a
-        Proto.sender.Moudle_Id = (byte)(5);  //0x05
+        Proto.sender.Moudle_Type = 10; //0x0a
+        Proto.sender.Moudle_Id = 5;  //0x05
 
         Proto.cmd_type = new BRIREREL_PRO_CMD_TYPE_T();
-        Proto.cmd_type.Cmd_Type = (byte)(0x00);
+        Proto.cmd_type.Cmd_Type = 0x00;
         // Cmd_Ack 2 marks the command as not needing a response, per the bit-field note in
         // BRIREREL_PRO_CMD_TYPE_T.
-        Proto.cmd_type.Cmd_Ack = (byte)(0x02);
-        Proto.cmd_type.Encrypt_Type = (byte)(0x00);
+        Proto.cmd_type.Cmd_Ack = 0x02;
+        Proto.cmd_type.Encrypt_Type = 0x00;
 
         Proto.cmd_set_id = new BRIREREL_PRO_CMD_T();
-        Proto.cmd_set_id.Cmd_Set = (byte)(cmd_set);
+        Proto.cmd_set_id.Cmd_Set = cmd_set;
         Proto.cmd_set_id.Cmd_Id = cmdid;
-        Proto.seqnum = (ushort)(seq);
+        Proto.seqnum = seq;
 
         byte[] headProto = ProtoManager.StructToBytes(Proto.sof);
         // crc8 must be computed from the SOF bytes before the full header is serialized, otherwise
@@ -441,11 +439,10 @@ public partial class Video2025SerialPortThread : SerialPortThread {
             // writes it; the CRC covers everything before them, header included.
             if ((package_crc16 & 0x00ff) == m_cache[protoTotalLen - 2] && ((package_crc16 >> 8) & 0x00ff) == m_cache[protoTotalLen - 1]) {
                 // Payload is the frame minus the 11-byte header and 2-byte CRC, so a frame of
-                // Length 20 carries 7 payload bytes starting at offset 11. This assumes the header
-                // size is 11.
-                int data_len = protoTotalLen - 13;
+                // Length 20 carries 7 payload bytes starting at offset 11.
+                int data_len = protoTotalLen - headSize - 2;
                 byte[] dataArray = new byte[data_len];
-                Array.Copy(m_cache, 11, dataArray, 0, protoTotalLen - 13);
+                Array.Copy(m_cache, headSize, dataArray, 0, data_len);
 
                 int cmdid = header.cmd_set_id.Cmd_Id;
                 int cmdset = header.cmd_set_id.Cmd_Set;
@@ -560,8 +557,8 @@ public partial class Video2025SerialPortThread : SerialPortThread {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"读取iso失败");
         } else {
             var iso_val = (camera_iso_para_rsp)ProtoManager.BytesToStruct(ev, 0, typeof(camera_iso_para_rsp));
-            DataManager.Instance.ISOReadValue = ((int)iso_val.iso_para).ToString();
-            Debuger.Log(DebugLogEnum.VIDEO2025, $"当前iso 值为  {(int)iso_val.iso_para}");
+            DataManager.Instance.ISOReadValue = iso_val.iso_para.ToString();
+            Debuger.Log(DebugLogEnum.VIDEO2025, $"当前iso 值为  {iso_val.iso_para}");
         }
     }
 
@@ -590,7 +587,7 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         Debuger.Log(DebugLogEnum.VIDEO2025, $"正赛 选择信道  信道号：{inspection.selcet_mode}");
         byte[] senderdata = ProtoManager.StructToBytes(inspection);
 
-        SendVideoProto(0x09, (ushort)0x39, 0, senderdata, (ushort)(senderdata.Length), 0x0E, 0x00);
+        SendVideoProto(0x09, 0x39, 0, senderdata, (ushort)(senderdata.Length), 0x0E, 0x00);
     }
 
     private void DuiPin() {  // 写号对频的请求
@@ -600,11 +597,11 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         freqNum.version = 0;
 
         uint machineid = 858993459;
-        freqNum.machineid = (uint)(machineid);
+        freqNum.machineid = machineid;
         Debuger.Log(DebugLogEnum.VIDEO2025, $"写号对频 value:{machineid.ToString()}");
 
         byte[] proto = ProtoManager.StructToBytes(freqNum);
-        SendVideoProto(0x09, (ushort)0xC5, 0, proto, (ushort)(proto.Length), 0x0E, 0x00);
+        SendVideoProto(0x09, 0xC5, 0, proto, (ushort)(proto.Length), 0x0E, 0x00);
     }
 
     //查询新图传配置
@@ -614,7 +611,7 @@ public partial class Video2025SerialPortThread : SerialPortThread {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"新图传数据信息查询失败");
         } else {
             var QueData = (video2025_status)ProtoManager.BytesToStruct(proto_array, 0, typeof(video2025_status));
-            Debuger.Log(DebugLogEnum.VIDEO2025, $"图传的通道为 {(int)QueData.channel}");
+            Debuger.Log(DebugLogEnum.VIDEO2025, $"图传的通道为 {QueData.channel}");
             // A non-zero channel clears isconnect, so the next pairing tick reruns DuiPin.
             if (QueData.channel != 0) {
                 Debuger.Log(DebugLogEnum.VIDEO2025, $"图传的通道不为1");
@@ -661,7 +658,7 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     }
 
     private void QueryStatus() {
-        SendVideoProto(0x09, (ushort)0x21, 0, null, (ushort)(0), 0x0E, 0x00);
+        SendVideoProto(0x09, 0x21, 0, null, 0, 0x0E, 0x00);
     }
     /// <summary>
     /// Discards bytes up to the next 0x55 after index 0. If none is found idx equals m_len and the
@@ -670,7 +667,7 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     private void RelocateHeader() {
         int idx = 1;
         for (; idx < m_len; idx++) {
-            if (m_cache[idx] == (byte)0x55) {
+            if (m_cache[idx] == 0x55) {
                 break;
             }
         }
