@@ -252,8 +252,8 @@ namespace FacgtoryTC
             _frameIndex = 0;
             _totalUniqueCount = 0;
             _prevHasTarget = false;
-            // Same value as MIN_GAP_FRAMES, so after Reset the next target is counted at once.
-            _noTargetFrames = 2;
+            // After Reset the next target is counted at once.
+            _noTargetFrames = MIN_GAP_FRAMES;
             _sinceLastDisappear = int.MaxValue;
             _hasRebound = false;
         }

@@ -927,7 +927,7 @@ namespace FacgtoryTC
         private void OnRecord(object sender, RoutedEventArgs e)
         {
             var recordEvent = new CameraSettingEvent();
-            recordEvent.op = 8;
+            recordEvent.op = (int)VideoCameraSettingOp.START_RECORD_VIDEO;
             recordEvent.data = 0;
             ThreadPool.Video2025PortLoop.PostEvent(recordEvent);
         }
@@ -935,7 +935,7 @@ namespace FacgtoryTC
         private void OnStopRecord(object sender, RoutedEventArgs e)
         {
             var recordEvent = new CameraSettingEvent();
-            recordEvent.op = 9;
+            recordEvent.op = (int)VideoCameraSettingOp.STOP_RECORD_VIDEO;
             recordEvent.data = 0;
             ThreadPool.Video2025PortLoop.PostEvent(recordEvent);
         }
