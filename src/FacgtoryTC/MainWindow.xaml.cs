@@ -100,7 +100,7 @@ namespace FacgtoryTC
             AllocConsole(); ShowWindow(GetConsoleWindow(), SW_HIDE);
 
             ConfigManager.Instance.LoadConfig("config.txt");
-            ThreadPool tpinstace = ThreadPool.Instance;
+            _ = ThreadPool.Instance;  // 创建事件循环与串口线程
 
             InitTimerThead();
 
@@ -142,13 +142,13 @@ namespace FacgtoryTC
             _analyzer = new BrightnessAnalyzer(_brightnessConfig);
 
             // 显示当前算法参数
-            var cfg2 = ConfigManager.Instance;
-            TxtParamHSVLower.Text = $"HSV下界: ({cfg2.LowerH}, {cfg2.LowerS}, {cfg2.LowerV})";
-            TxtParamHSVUpper.Text = $"HSV上界: ({cfg2.UpperH}, {cfg2.UpperS}, {cfg2.UpperV})";
-            TxtParamMorph.Text = $"腐蚀/膨胀: {cfg2.ErodeIterations}/{cfg2.DilateIterations}";
-            TxtParamArea.Text = $"最小面积: {cfg2.MinContourArea}";
-            TxtParamGaussian.Text = $"高斯核: {cfg2.GaussianKSize}";
-            TxtParamBrightness.Text = $"亮度阈值: 绿>={cfg2.GreenThreshold} 黄>={cfg2.RedThreshold} 红<{cfg2.RedThreshold}  弹丸>={cfg2.MinTargetCount}";
+            var cfg = ConfigManager.Instance;
+            TxtParamHSVLower.Text = $"HSV下界: ({cfg.LowerH}, {cfg.LowerS}, {cfg.LowerV})";
+            TxtParamHSVUpper.Text = $"HSV上界: ({cfg.UpperH}, {cfg.UpperS}, {cfg.UpperV})";
+            TxtParamMorph.Text = $"腐蚀/膨胀: {cfg.ErodeIterations}/{cfg.DilateIterations}";
+            TxtParamArea.Text = $"最小面积: {cfg.MinContourArea}";
+            TxtParamGaussian.Text = $"高斯核: {cfg.GaussianKSize}";
+            TxtParamBrightness.Text = $"亮度阈值: 绿>={cfg.GreenThreshold} 黄>={cfg.RedThreshold} 红<{cfg.RedThreshold}  弹丸>={cfg.MinTargetCount}";
 
             _timer = new DispatcherTimer();
             // A 16 ms tick gives about 60 display updates per second. Analysis runs beside it and
@@ -525,13 +525,10 @@ namespace FacgtoryTC
         private void ShowDetectResult()
         {
             // 计算累计指标
-            double sumLeft = _detectSumLeftMean;
-            double sumRight = _detectSumRightMean;
-            int frameCount = _detectFrameCount;
             // Left mean is averaged over every analysed frame, while the target mean only covers
             // frames with targets. The two averages have different bases.
-            double avgLeftMean = frameCount > 0 ? sumLeft / frameCount : 0;
-            double avgRightMean = _detectRightMeanCount > 0 ? sumRight / _detectRightMeanCount : 0;
+            double avgLeftMean = _detectFrameCount > 0 ? _detectSumLeftMean / _detectFrameCount : 0;
+            double avgRightMean = _detectRightMeanCount > 0 ? _detectSumRightMean / _detectRightMeanCount : 0;
 
             // 码率统计（与断流数据分开）
             double avgBitrate = 0;
@@ -656,7 +653,7 @@ namespace FacgtoryTC
             stack.Children.Add(new TextBlock { Text = $"实际分析帧率:　　{actualFps:F1} fps" });
             stack.Children.Add(new TextBlock { Text = $"平均左半区均值:　{avgLeftMean:F2}" });
 
-            // ── A 亮度 ──
+            // ── 亮度 ──
             stack.Children.Add(new Separator { Margin = new Thickness(0, 8, 0, 8) });
             stack.Children.Add(new TextBlock { Text = $"亮度评估", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 4) });
             stack.Children.Add(new TextBlock { Text = $"运动目标平均亮度: {avgRightMean:F2}　(采样 {_detectRightMeanCount} 帧)" });
@@ -669,7 +666,7 @@ namespace FacgtoryTC
                 Margin = new Thickness(0, 4, 0, 0)
             });
 
-            // ── B 反弹 ──
+            // ── 反弹 ──
             stack.Children.Add(new Separator { Margin = new Thickness(0, 8, 0, 8) });
             stack.Children.Add(new TextBlock
             {
@@ -678,7 +675,7 @@ namespace FacgtoryTC
                 FontWeight = FontWeights.Bold
             });
 
-            // ── C 传输质量（码率稳定性 + 断流）──
+            // ── 传输质量（码率稳定性 + 断流）──
             stack.Children.Add(new Separator { Margin = new Thickness(0, 8, 0, 8) });
             stack.Children.Add(new TextBlock { Text = $"传输质量", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 4) });
             stack.Children.Add(new TextBlock { Text = $"平均码率:　　　　{bitrateText}" });
