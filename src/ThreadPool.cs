@@ -27,14 +27,14 @@ public class ThreadPool
     }
 
     /// <summary>
-    /// The lock and dictionary must exist before InitSeriralThread, because that method calls
+    /// The lock and dictionary must exist before InitSerialThread, because that method calls
     /// CreateEventLoop.
     /// </summary>
     public ThreadPool()
     {
         m_lockDic = new object();
         m_dic = new Dictionary<string, EventLoop>();
-        InitSeriralThread();
+        InitSerialThread();
     }
 
     private object m_lockDic;
@@ -46,11 +46,11 @@ public class ThreadPool
         return m_dic;  
     }
 
-    public void InitSeriralThread()
+    public void InitSerialThread()
     {//治具板串口
-        EventLoop eca2025Loop = CreateEventLoop("video2025SerialPort");
-        eca2025Loop.name = "video2025SerialPort";
-        m_video2025SerialThread = new Video2025SerialPortThread(eca2025Loop);
+        EventLoop video2025Loop = CreateEventLoop("video2025SerialPort");
+        video2025Loop.name = "video2025SerialPort";
+        m_video2025SerialThread = new Video2025SerialPortThread(video2025Loop);
     }
 
 
@@ -89,7 +89,7 @@ public class ThreadPool
                 {
                     if (m_video2025PortLoop == null)
                     {
-                        // Must match the name registered in InitSeriralThread. The first access
+                        // Must match the name registered in InitSerialThread. The first access
                         // builds Instance, which creates this loop.
                         m_video2025PortLoop = ThreadPool.Instance.GetEventLoop("video2025SerialPort");
                     }

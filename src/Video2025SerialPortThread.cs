@@ -202,14 +202,14 @@ public partial class Video2025SerialPortThread : SerialPortThread {
 
         // Mode 0 maps to exposure mode 1 and any other value to 4, the same codes OnReadModeRsp
         // shows as automatic and manual.
-        camera_exposure_mode s = default(camera_exposure_mode);
-        s.scene_mode = 0;
+        camera_exposure_mode modeParam = default(camera_exposure_mode);
+        modeParam.scene_mode = 0;
         if (mode == 0) {
-            s.exposure_mode = 1;
+            modeParam.exposure_mode = 1;
         } else {
-            s.exposure_mode = 4;
+            modeParam.exposure_mode = 4;
         }
-        byte[] data = ProtoManager.StructToBytes(s);
+        byte[] data = ProtoManager.StructToBytes(modeParam);
 
         SendVideoProto(0x02, 0x1e, 0, data, (ushort)(data.Length), 0x01, 0x00);
     }
@@ -268,7 +268,7 @@ public partial class Video2025SerialPortThread : SerialPortThread {
     }
 
     //上报机器人配对状态
-    public  void QueryParingStatus() {
+    public  void QueryPairingStatus() {
         byte[] data = new byte[2];
         data[0] = 0x00;
         data[1] = 0x02;
@@ -491,15 +491,15 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         }
     }
 
-    private void OnSetModeRsp(byte[] ev) {
-        if (ev[0] == 0) {
+    private void OnSetModeRsp(byte[] proto_array) {
+        if (proto_array[0] == 0) {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"档位 设置成功");
         } else {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"档位 设置失败");
         }
     }
-    private void OnReadModeRsp(byte[] ev) {
-        var mode_val = (camera_exposure_mode_rsp)ProtoManager.BytesToStruct(ev, 0, typeof(camera_exposure_mode_rsp));
+    private void OnReadModeRsp(byte[] proto_array) {
+        var mode_val = (camera_exposure_mode_rsp)ProtoManager.BytesToStruct(proto_array, 0, typeof(camera_exposure_mode_rsp));
         if (mode_val.ret_code == 0) {
             string modestr;
             if (mode_val.exposure_mode == 1) {
@@ -517,8 +517,8 @@ public partial class Video2025SerialPortThread : SerialPortThread {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"档位 读取失败 code:{mode_val.ret_code}");
         }
     }
-    private void OnRecvReadShutter(byte[] ev) {
-        var shutter_val = (camera_shutter_param_rsp)ProtoManager.BytesToStruct(ev, 0, typeof(camera_shutter_param_rsp));
+    private void OnRecvReadShutter(byte[] proto_array) {
+        var shutter_val = (camera_shutter_param_rsp)ProtoManager.BytesToStruct(proto_array, 0, typeof(camera_shutter_param_rsp));
         if (shutter_val.ret_code == 0) {
             string shutstr;
             if (shutter_val.reciprocal == 1) {  // 分母
@@ -533,30 +533,30 @@ public partial class Video2025SerialPortThread : SerialPortThread {
         }
     }
 
-    private void OnSetISORsp(byte[] ev) {
-        if (ev[0] == 0) {
+    private void OnSetISORsp(byte[] proto_array) {
+        if (proto_array[0] == 0) {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"iso 设置成功");
         } else {
             Debuger.Log(DebugLogEnum.VIDEO2025, $"iso 设置失败");
         }
     }
 
-    private void OnPing(byte[] ev) {
+    private void OnPing(byte[] proto_array) {
         Debuger.Log(DebugLogEnum.VIDEO2025, $"收到ping回包");
-        var rspData = (ping_data_rsp)ProtoManager.BytesToStruct(ev, 0, typeof(ping_data_rsp));
+        var rspData = (ping_data_rsp)ProtoManager.BytesToStruct(proto_array, 0, typeof(ping_data_rsp));
         Debuger.Log(DebugLogEnum.VIDEO2025,
             $"data1={rspData.data1}, data2={rspData.data2}, data3={rspData.data3}, " +
             $"data4={rspData.data4}, data5={rspData.data5}, data6={rspData.data6}, " +
             $"data7={rspData.data7}, data8={rspData.data8}, data9={rspData.data9}");
     }
 
-    private void OnRecvReadISO(byte[] ev) {
+    private void OnRecvReadISO(byte[] proto_array) {
         // A one-byte payload carries only an error code, so the full ISO struct is not parsed.
-        if (ev.Length == 1) {
+        if (proto_array.Length == 1) {
             DataManager.Instance.ISOReadValue = $"失败";
             Debuger.Log(DebugLogEnum.VIDEO2025, $"读取iso失败");
         } else {
-            var iso_val = (camera_iso_para_rsp)ProtoManager.BytesToStruct(ev, 0, typeof(camera_iso_para_rsp));
+            var iso_val = (camera_iso_para_rsp)ProtoManager.BytesToStruct(proto_array, 0, typeof(camera_iso_para_rsp));
             DataManager.Instance.ISOReadValue = iso_val.iso_para.ToString();
             Debuger.Log(DebugLogEnum.VIDEO2025, $"当前iso 值为  {iso_val.iso_para}");
         }
@@ -641,7 +641,7 @@ public partial class Video2025SerialPortThread : SerialPortThread {
             }
             RC150USBThread.Instance.CheckUSBPort();
 
-            QueryParingStatus();  // 上报状态
+            QueryPairingStatus();  // 上报状态
         }
         if (ConfigManager.Instance.SettingMode == 2) {
             if ((now - m_duipinTime).TotalMilliseconds > 3000) {

@@ -102,7 +102,7 @@ namespace FacgtoryTC
             ConfigManager.Instance.LoadConfig("config.txt");
             _ = ThreadPool.Instance;  // 创建事件循环与串口线程
 
-            InitTimerThead();
+            InitTimerThread();
 
             RC150.GetCurrentFrameInfo(out var captureWidth, out var captureHeight);
             _bitmap = new WriteableBitmap(captureWidth, captureHeight, 96, 96, PixelFormats.Rgb24, null);
@@ -837,7 +837,7 @@ namespace FacgtoryTC
         /// <summary>
         /// 初始化时钟线程
         /// </summary>
-        private static void InitTimerThead()
+        private static void InitTimerThread()
         {
             // Background loop that never ends. It gives every event loop a tick event every 20 ms.
             Task.Run(() =>
